@@ -80,7 +80,8 @@ namespace NativeSoftphoneHandler
 
             // prime the buffer!
             bs = new BufferedStream(pipeClient, 10000);
-            pipeClient.ReadMode = PipeTransmissionMode.Message;
+            if (OperatingSystem.IsWindows())
+                pipeClient.ReadMode = PipeTransmissionMode.Message;
 
             bs.BeginRead(this.buffer, 0, this.buffer.Length,
                                new AsyncCallback(this.OnRead_Completed),
@@ -113,7 +114,8 @@ namespace NativeSoftphoneHandler
             pipeClient.Flush();
 
             waitingforanswer = true;
-            pipeClient.WaitForPipeDrain();
+            if (OperatingSystem.IsWindows())
+                pipeClient.WaitForPipeDrain();
         }
 
         // read callback handler
