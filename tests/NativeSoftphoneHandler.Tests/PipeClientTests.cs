@@ -14,15 +14,15 @@ namespace NativeSoftphoneHandler.Tests
     public class PipeClientTests
     {
         [Fact]
-        public void relaysEachCommandToLinphonecAndPrintsItsAnswer()
+        public async Task relaysEachCommandToLinphonecAndPrintsItsAnswer()
         {
             List<string> received = new List<string>();
             CancellationTokenSource stop = new CancellationTokenSource();
-            Task linphonec = playLinphonec(received, stop.Token);
+            Task linphonec = Task.Run(() => playLinphonec(received, stop.Token));
 
             string output = runHandler("status register\n\ncalls\n", out int exitCode);
             stop.Cancel();
-            linphonec.Wait();
+            await linphonec;
 
             Assert.Equal(0, exitCode);
             Assert.Contains("answer to status register\nanswer to calls\n", output);
