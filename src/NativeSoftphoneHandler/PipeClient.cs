@@ -106,8 +106,6 @@ namespace NativeSoftphoneHandler
 
             //write to Linphone
             Byte[] bRequest = streamEncoding.GetBytes(outString);
-            int cbRequest = bRequest.Length;
-            if (cbRequest > 65535) cbRequest = 65535;
 
             pipeClient.BeginWrite(bRequest, 0, bRequest.Length,
                 new System.AsyncCallback(this.OnWrite_Completed), pipeClient);
