@@ -107,13 +107,15 @@ namespace NativeSoftphoneHandler
             //write to Linphone
             Byte[] bRequest = streamEncoding.GetBytes(outString);
 
-            pipeClient.BeginWrite(bRequest, 0, bRequest.Length,
-                new System.AsyncCallback(this.OnWrite_Completed), pipeClient);
-            pipeClient.Flush();
-
+            // the answer may come, and the reconnect replace pipeClient, before BeginWrite returns
             waitingforanswer = true;
+            NamedPipeClientStream pipe = pipeClient;
+            pipe.BeginWrite(bRequest, 0, bRequest.Length,
+                new System.AsyncCallback(this.OnWrite_Completed), pipe);
+            pipe.Flush();
+
             if (OperatingSystem.IsWindows())
-                pipeClient.WaitForPipeDrain();
+                pipe.WaitForPipeDrain();
         }
 
         // read callback handler
@@ -144,6 +146,8 @@ namespace NativeSoftphoneHandler
                     // Transform bytes to string and print it
                     result = streamEncoding.GetString(buffer, 0, offset);
                     offset = 0;
+                    // before the read below can reconnect and let the next command's answer come first
+                    Console.Write(result);
 
                     // prime for more!
                     bs.BeginRead(this.buffer, offset, this.buffer.Length - offset, new AsyncCallback(this.OnRead_Completed), null);
@@ -151,12 +155,6 @@ namespace NativeSoftphoneHandler
                 else
                 {
                     Connect(false);
-                }
-
-                // print data...
-                if (result != null)
-                {
-                    Console.Write(result);
                 }
 
             }
