@@ -78,6 +78,8 @@ namespace NativeSoftphoneHandler.Tests
             {
                 handler.StandardInput.Write(input);
                 handler.StandardInput.Close();
+                // a handler that hangs fails the test instead of holding up the run
+                if (!handler.WaitForExit(30000)) handler.Kill();
                 string output = handler.StandardOutput.ReadToEnd();
                 handler.WaitForExit();
                 exitCode = handler.ExitCode;
